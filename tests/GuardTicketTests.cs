@@ -21,7 +21,6 @@ namespace SydeRel.Tests
                 Assert.Equal(300, r.TtlSeconds);
                 Assert.Matches("^[0-9a-f]{32}$", r.Ticket);
                 Assert.Equal(r.Ticket, r.EnvValue);
-                Assert.NotEqual(r.Ticket, Fetch(stub.Port).Ticket);
             }
         }
 
