@@ -170,7 +170,7 @@ namespace SydeRel.Core
                     _progress?.Report(new PatchProgress
                     {
                         Phase = PatchPhase.Downloading, Index = index, Count = count, FileName = e.Path,
-                        Percent = e.Size > 0 ? Math.Min(100.0, read * 100.0 / e.Size) : 100,
+                        Percent = e.Size > 0 ? read * 100.0 / e.Size : 100,
                         BytesPerSecond = read / Math.Max(sw.Elapsed.TotalSeconds, 0.001)
                     });
                 } while (n > 0);

@@ -54,7 +54,7 @@ namespace SydeRel.Views
                 var progress = new Progress<PatchProgress>(p =>
                 {
                     bool loading = p.Phase == PatchPhase.Downloading;
-                    Bar.Value = loading ? p.Percent : p.Index * 100.0 / Math.Max(1, p.Count);
+                    Bar.Value = loading ? p.Percent : p.Index * 100.0 / p.Count;
                     Status.Text = loading ? Loc.Format("Str.Main.Downloading", p.FileName, (int)p.Percent) : Loc.Get("Str.Main.Checking");
                 });
                 var patcher = new Patcher(_opt.Config, _opt.BaseDir, _opt.ExePath, !_opt.NoSelfUpdate && !_opt.AfterUpdate, progress) { Log = Log };
