@@ -272,7 +272,7 @@ namespace SydeRel
                     }
                     FourStorySound sound = GameSettings.ReadSound4Story(settings);
                     Log(opt.BaseDir, "Sound: master=" + sound.MasterPercent + " music=" + sound.MusicPercent
-                        + " effects=" + sound.EffectsPercent + " muted=" + (sound.Muted != false ? 1 : 0)
+                        + " effects=" + sound.EffectsPercent + " muted=" + (sound.Muted ? 1 : 0)
                         + " key=HKCU\\" + settings.KeyPath);
                     rc = 0;
                 }
@@ -315,7 +315,7 @@ namespace SydeRel
                     }
                     SoundSettings sound = GameSettings.ReadSound(opt, config);
                     Log(opt.BaseDir, "Sound: music=" + sound.MusicPercent + " voice=" + sound.VoiceLevel
-                        + " muted=" + (sound.Muted != false ? 1 : 0));
+                        + " muted=" + (sound.Muted ? 1 : 0));
                     rc = 0;
                 }
                 catch (Exception ex)
