@@ -535,13 +535,13 @@ namespace SydeRel
         // Threads melden ueber denselben Kanal.
         private sealed class SyncProgress : IProgress<PatchProgress>
         {
-            private readonly Action<PatchProgress> _a;
-            public SyncProgress(Action<PatchProgress> a) { _a = a; }
+            private readonly Action<PatchProgress> _report;
+            public SyncProgress(Action<PatchProgress> report) { _report = report; }
             /// <summary>
             /// Serialises reports from parallel download threads; the throttling state in
             /// RunPatchOnly relies on this lock.
             /// </summary>
-            public void Report(PatchProgress value) { lock (this) _a(value); }
+            public void Report(PatchProgress value) { lock (this) _report(value); }
         }
 
         // Headless: --patch-only
